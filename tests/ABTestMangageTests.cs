@@ -1,0 +1,183 @@
+using Microsoft.Win32;
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using Xunit;
+
+// ABTest and ABPriceTest keep static state.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ABTestMangage.Tests
+{
+    public enum Group { Default, A, B }
+
+    /// <summary>
+    /// Serves one JSON body on 127.0.0.1 at a free port and counts the requests.
+    /// </summary>
+    public sealed class JsonServer : IDisposable
+    {
+        private readonly HttpListener listener = new HttpListener();
+        public string Url { get; }
+        public int Requests;
+
+        public JsonServer(string json)
+        {
+            Url = "http://127.0.0.1:" + FreePort() + "/";
+            listener.Prefixes.Add(Url);
+            listener.Start();
+            Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    try
+                    {
+                        var context = listener.GetContext();
+                        Requests++;
+                        byte[] body = Encoding.UTF8.GetBytes(json);
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                    catch (Exception) { }
+                }
+            });
+        }
+
+        public static int FreePort()
+        {
+            var tcp = new TcpListener(IPAddress.Loopback, 0);
+            tcp.Start();
+            int port = ((IPEndPoint)tcp.LocalEndpoint).Port;
+            tcp.Stop();
+            return port;
+        }
+
+        public void Dispose() { listener.Close(); }
+    }
+
+    public abstract class TempFolder : IDisposable
+    {
+        protected readonly string Folder = Path.Combine(Path.GetTempPath(), "ABTestMangageTests", Guid.NewGuid().ToString("N"));
+        protected readonly string RegName = @"Software\ABTestMangageTests" + Guid.NewGuid().ToString("N");
+
+        public void Dispose()
+        {
+            if (Directory.Exists(Folder)) { Directory.Delete(Folder, true); }
+            Registry.CurrentUser.DeleteSubKeyTree(RegName, false);
+        }
+    }
+
+    public class DownloaderTests : TempFolder
+    {
+        [Fact]
+        public void DownloadsIntoNewFolderThenReadsSavedFile()
+        {
+            string path = Path.Combine(Folder, "new", "abtest.json");
+            using (var server = new JsonServer("{\"ABGroups\":[{\"ABTestName\":\"t1\",\"IsOpen\":1}]}"))
+            {
+                var first = Downloader.DownLoadConfigFromQny<ABTest.ABGroup>(server.Url + "abtest.json", path);
+                Assert.Equal("t1", first.Item1.ABGroups[0].ABTestName);
+                Assert.True(File.Exists(path));
+
+                var second = Downloader.DownLoadConfigFromQny<ABTest.ABGroup>(server.Url + "abtest.json", path);
+                Assert.Equal("t1", second.Item1.ABGroups[0].ABTestName);
+                Assert.Equal(1, server.Requests);
+            }
+        }
+
+        [Fact]
+        public void UnansweredUrlWithoutSavedFileGivesEmptyResultAndError()
+        {
+            string url = "http://127.0.0.1:" + JsonServer.FreePort() + "/abtest.json";
+            var result = Downloader.DownLoadConfigFromQny<ABTest.ABGroup>(url, Path.Combine(Folder, "abtest.json"));
+            Assert.NotNull(result.Item1);
+            Assert.Null(result.Item1.ABGroups);
+            Assert.False(string.IsNullOrEmpty(result.Item2));
+            Assert.DoesNotContain("成功", result.Item2);
+        }
+    }
+
+    public class ABTestTests : TempFolder
+    {
+        private const string Config = "{\"ABGroups\":[" +
+            "{\"ABTestName\":\"open\",\"ABGroups\":[\"A\",\"B\"],\"IsOpen\":1,\"Weights\":[{\"ABGroupName\":\"A\",\"Weight\":0},{\"ABGroupName\":\"B\",\"Weight\":1}]}," +
+            "{\"ABTestName\":\"closed\",\"ABGroups\":[\"A\",\"B\"],\"IsOpen\":0,\"Weights\":[{\"ABGroupName\":\"A\",\"Weight\":0},{\"ABGroupName\":\"B\",\"Weight\":1}]}]}";
+
+        private string RegPath(string suffix) { return @"HKEY_CURRENT_USER\" + RegName + suffix; }
+
+        private void InitializeFromSavedConfig()
+        {
+            Directory.CreateDirectory(Folder);
+            string savePath = Path.Combine(Folder, "abtest.json");
+            File.WriteAllText(savePath, Config);
+            ABTest.Initialize(RegPath(""), "http://127.0.0.1:" + JsonServer.FreePort() + "/abtest.json", savePath);
+        }
+
+        [Fact]
+        public void NewUserGetsWeightedGroupAndKeepsIt()
+        {
+            InitializeFromSavedConfig();
+            Assert.Equal(Group.B, ABTest.NewUserGetRoleGroup<Group>("open", true));
+            Assert.Equal("B", Registry.GetValue(ABTest.RegPath, "open", null));
+            Assert.Equal(Group.B, ABTest.NewUserGetRoleGroup<Group>("open", false));
+
+            Assert.Equal(Group.Default, ABTest.NewUserGetRoleGroup<Group>("closed", true));
+            ABTest.RegPath = RegPath(@"\notNew");
+            Assert.Equal(Group.Default, ABTest.NewUserGetRoleGroup<Group>("open", false));
+        }
+
+        [Fact]
+        public void OldUserIsAssignedOnlyWhenNotNew()
+        {
+            InitializeFromSavedConfig();
+            Assert.Equal(Group.B, ABTest.OldUserGetRoleGroup<Group>("open", false));
+            ABTest.RegPath = RegPath(@"\new");
+            Assert.Equal(Group.Default, ABTest.OldUserGetRoleGroup<Group>("open", true));
+        }
+
+        [Fact]
+        public void EmptyArgumentOrNoInitializeThrows()
+        {
+            Assert.Throws<Exception>(() => ABTest.Initialize(RegPath(""), "", Path.Combine(Folder, "abtest.json")));
+            ABTest.IsInitialize = false;
+            Assert.Throws<Exception>(() => ABTest.NewUserGetRoleGroup<Group>("open", true));
+            Assert.Throws<Exception>(() => ABTest.OldUserGetRoleGroup<Group>("open", false));
+        }
+    }
+
+    public class ABPriceTestTests : TempFolder
+    {
+        private const string Prices = "{\"abPrice\":{" +
+            "\"on\":{\"uninstall\":{\"isOpen\":\"1\",\"discount\":\"5\",\"price\":\"49\",\"orginPrice\":\"99\"},\"year\":{\"price\":\"199\"}}," +
+            "\"off\":{\"uninstall\":{\"isOpen\":\"0\",\"price\":\"49\"}}}}";
+
+        [Fact]
+        public void OpenChannelGivesOfferAndSavedFileReadsBack()
+        {
+            Directory.CreateDirectory(Folder);
+            string savePath = Path.Combine(Folder, "abprice.json");
+            using (var server = new JsonServer(Prices))
+            {
+                Assert.Null(ABPriceTest.DynamicPriceCludle(server.Url + "abprice.json", savePath, "off"));
+                var offer = ABPriceTest.DynamicPriceCludle(server.Url + "abprice.json", savePath, "on");
+                Assert.Equal("49", offer.uninstall.price);
+                Assert.Equal("199", offer.year.price);
+            }
+            Assert.Equal("5", ABPriceTest.GetLocationPriceDaTa().uninstall.discount);
+        }
+
+        [Fact]
+        public void UnknownChannelOrUnansweredUrlGivesNull()
+        {
+            Directory.CreateDirectory(Folder);
+            string savePath = Path.Combine(Folder, "abprice.json");
+            using (var server = new JsonServer(Prices))
+            {
+                Assert.Null(ABPriceTest.DynamicPriceCludle(server.Url, savePath, "missing"));
+            }
+            Assert.Null(ABPriceTest.DynamicPriceCludle("http://127.0.0.1:" + JsonServer.FreePort() + "/", Path.Combine(Folder, "other.json"), "on"));
+        }
+    }
+}
