@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading.Tasks;
 using Xunit;
 
 // ABTest and ABPriceTest keep static state.
@@ -28,21 +27,23 @@ namespace ABTestMangage.Tests
             Url = "http://127.0.0.1:" + FreePort() + "/";
             listener.Prefixes.Add(Url);
             listener.Start();
-            Task.Run(() =>
+            Accept(Encoding.UTF8.GetBytes(json));
+        }
+
+        private void Accept(byte[] body)
+        {
+            listener.BeginGetContext(result =>
             {
-                while (listener.IsListening)
+                try
                 {
-                    try
-                    {
-                        var context = listener.GetContext();
-                        Requests++;
-                        byte[] body = Encoding.UTF8.GetBytes(json);
-                        context.Response.OutputStream.Write(body, 0, body.Length);
-                        context.Response.Close();
-                    }
-                    catch (Exception) { }
+                    var context = listener.EndGetContext(result);
+                    Accept(body);
+                    Requests++;
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
                 }
-            });
+                catch (Exception) { }
+            }, null);
         }
 
         public static int FreePort()
@@ -101,9 +102,8 @@ namespace ABTestMangage.Tests
 
     public class ABTestTests : TempFolder
     {
-        private const string Config = "{\"ABGroups\":[" +
-            "{\"ABTestName\":\"open\",\"ABGroups\":[\"A\",\"B\"],\"IsOpen\":1,\"Weights\":[{\"ABGroupName\":\"A\",\"Weight\":0},{\"ABGroupName\":\"B\",\"Weight\":1}]}," +
-            "{\"ABTestName\":\"closed\",\"ABGroups\":[\"A\",\"B\"],\"IsOpen\":0,\"Weights\":[{\"ABGroupName\":\"A\",\"Weight\":0},{\"ABGroupName\":\"B\",\"Weight\":1}]}]}";
+        private const string Weights = "\"Weights\":[{\"ABGroupName\":\"A\",\"Weight\":0},{\"ABGroupName\":\"B\",\"Weight\":1}]";
+        private const string Config = "{\"ABGroups\":[{\"ABTestName\":\"open\",\"IsOpen\":1," + Weights + "},{\"ABTestName\":\"closed\",\"IsOpen\":0," + Weights + "}]}";
 
         private string RegPath(string suffix) { return @"HKEY_CURRENT_USER\" + RegName + suffix; }
 
