@@ -24,7 +24,7 @@ namespace ABTestMangage.Tests
 
         public JsonServer(string json)
         {
-            Url = "http://127.0.0.1:" + FreePort() + "/";
+            Url = FreeUrl();
             listener.Prefixes.Add(Url);
             listener.Start();
             Accept(Encoding.UTF8.GetBytes(json));
@@ -46,13 +46,16 @@ namespace ABTestMangage.Tests
             }, null);
         }
 
-        public static int FreePort()
+        /// <summary>
+        /// An address on 127.0.0.1 that nothing answers until a server takes it.
+        /// </summary>
+        public static string FreeUrl()
         {
             var tcp = new TcpListener(IPAddress.Loopback, 0);
             tcp.Start();
             int port = ((IPEndPoint)tcp.LocalEndpoint).Port;
             tcp.Stop();
-            return port;
+            return "http://127.0.0.1:" + port + "/";
         }
 
         public void Dispose() { listener.Close(); }
@@ -63,9 +66,11 @@ namespace ABTestMangage.Tests
         protected readonly string Folder = Path.Combine(Path.GetTempPath(), "ABTestMangageTests", Guid.NewGuid().ToString("N"));
         protected readonly string RegName = @"Software\ABTestMangageTests" + Guid.NewGuid().ToString("N");
 
+        protected TempFolder() { Directory.CreateDirectory(Folder); }
+
         public void Dispose()
         {
-            if (Directory.Exists(Folder)) { Directory.Delete(Folder, true); }
+            Directory.Delete(Folder, true);
             Registry.CurrentUser.DeleteSubKeyTree(RegName, false);
         }
     }
@@ -91,8 +96,7 @@ namespace ABTestMangage.Tests
         [Fact]
         public void UnansweredUrlWithoutSavedFileGivesEmptyResultAndError()
         {
-            string url = "http://127.0.0.1:" + JsonServer.FreePort() + "/abtest.json";
-            var result = Downloader.DownLoadConfigFromQny<ABTest.ABGroup>(url, Path.Combine(Folder, "abtest.json"));
+            var result = Downloader.DownLoadConfigFromQny<ABTest.ABGroup>(JsonServer.FreeUrl() + "abtest.json", Path.Combine(Folder, "abtest.json"));
             Assert.NotNull(result.Item1);
             Assert.Null(result.Item1.ABGroups);
             Assert.False(string.IsNullOrEmpty(result.Item2));
@@ -109,10 +113,9 @@ namespace ABTestMangage.Tests
 
         private void InitializeFromSavedConfig()
         {
-            Directory.CreateDirectory(Folder);
             string savePath = Path.Combine(Folder, "abtest.json");
             File.WriteAllText(savePath, Config);
-            ABTest.Initialize(RegPath(""), "http://127.0.0.1:" + JsonServer.FreePort() + "/abtest.json", savePath);
+            ABTest.Initialize(RegPath(""), JsonServer.FreeUrl() + "abtest.json", savePath);
         }
 
         [Fact]
@@ -156,7 +159,6 @@ namespace ABTestMangage.Tests
         [Fact]
         public void OpenChannelGivesOfferAndSavedFileReadsBack()
         {
-            Directory.CreateDirectory(Folder);
             string savePath = Path.Combine(Folder, "abprice.json");
             using (var server = new JsonServer(Prices))
             {
@@ -171,13 +173,12 @@ namespace ABTestMangage.Tests
         [Fact]
         public void UnknownChannelOrUnansweredUrlGivesNull()
         {
-            Directory.CreateDirectory(Folder);
             string savePath = Path.Combine(Folder, "abprice.json");
             using (var server = new JsonServer(Prices))
             {
                 Assert.Null(ABPriceTest.DynamicPriceCludle(server.Url, savePath, "missing"));
             }
-            Assert.Null(ABPriceTest.DynamicPriceCludle("http://127.0.0.1:" + JsonServer.FreePort() + "/", Path.Combine(Folder, "other.json"), "on"));
+            Assert.Null(ABPriceTest.DynamicPriceCludle(JsonServer.FreeUrl(), Path.Combine(Folder, "other.json"), "on"));
         }
     }
 }
