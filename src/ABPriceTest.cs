@@ -42,27 +42,29 @@ namespace ABTestMangage
             {
                 HttpWebRequest webRequest = (HttpWebRequest)HttpWebRequest.Create(price_url);
 
-                HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse();
-                var contentLenght = webResponse.ContentLength;
-                var stream1 = webResponse.GetResponseStream();
-                var stream2 = new FileStream(savePath, FileMode.Create);
-
-                long totalDownloadedByte = 0;
-
-                byte[] by = new byte[5120];
-                var osize = stream1.Read(by, 0, (int)by.Length);
-
-                while (osize > 0)
+                using (HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse())
+                using (var stream1 = webResponse.GetResponseStream())
+                using (var stream2 = new FileStream(savePath, FileMode.Create))
                 {
-                    totalDownloadedByte = osize + totalDownloadedByte;
+                    var contentLenght = webResponse.ContentLength;
 
-                    // 下载文件
+                    long totalDownloadedByte = 0;
 
-                    stream2.Write(by, 0, osize);
-                    osize = stream1.Read(by, 0, (int)by.Length);
+                    byte[] by = new byte[5120];
+                    var osize = stream1.Read(by, 0, (int)by.Length);
+
+                    while (osize > 0)
+                    {
+                        totalDownloadedByte = osize + totalDownloadedByte;
+
+                        // 下载文件
+
+                        stream2.Write(by, 0, osize);
+                        osize = stream1.Read(by, 0, (int)by.Length);
+                    }
+                    stream2.Close();
+                    stream1.Close();
                 }
-                stream2.Close();
-                stream1.Close();
                 //请求下载结束
                 return dynamicPriceLoadOver();
             }

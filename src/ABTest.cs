@@ -82,7 +82,7 @@ namespace ABTestMangage
                         if (showTest?.Weights?.Count() > 0)
                         {
                             //计算总权重
-                            int all = showTest.Weights.Aggregate(0, (sum, next) => sum += (int)(next.Weight * 100));
+                            int all = showTest.Weights.Aggregate(0, (sum, next) => sum += (int)Math.Round((next.Weight * 100), 0));
                             //取随机数
                             int randNum = new Random(Guid.NewGuid().GetHashCode()).Next(0, all);
                             Console.WriteLine("随机数：" + randNum);
@@ -130,7 +130,7 @@ namespace ABTestMangage
                     if (showTest?.Weights?.Count() > 0)
                     {
                         //计算总权重
-                        int all = showTest.Weights.Aggregate(0, (sum, next) => sum += (int)(next.Weight * 100));
+                        int all = showTest.Weights.Aggregate(0, (sum, next) => sum += (int)Math.Round((next.Weight * 100), 0));
                         //取随机数
                         int randNum = new Random(Guid.NewGuid().GetHashCode()).Next(0, all);
                         Console.WriteLine("随机数：" + randNum);
@@ -161,7 +161,7 @@ namespace ABTestMangage
         {
             get
             {
-                if (abGroupInstance == null)
+                if (abGroupInstance?.ABGroups == null)
                 {
                     abGroupInstance = Downloader.DownLoadConfigFromQny<ABGroup>(DownLoadUrl, SavePath).Item1;
                 }

@@ -20,17 +20,20 @@ namespace ABTestMangage
         {
             try
             {
-                if (!File.Exists(path))
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                try
                 {
-                    Directory.CreateDirectory(Path.GetDirectoryName(path));
-
                     using (WebClientPro webClient = new WebClientPro(5000)
                     {
                         Encoding = Encoding.UTF8
                     })
                     {
-                        webClient.DownloadFile(new Uri(url), path);
+                        File.WriteAllBytes(path, webClient.DownloadData(new Uri(url)));
                     }
+                }
+                catch (Exception) when (File.Exists(path))
+                {
+                    //下载失败时读取本地已保存的文件
                 }
                 string jsonString = File.ReadAllText(path);
                 var info = JsonConvert.DeserializeObject<T>(jsonString);

@@ -14,13 +14,12 @@ namespace ABTestMangage.Tests
     public enum Group { Default, A, B }
 
     /// <summary>
-    /// Serves one JSON body on 127.0.0.1 at a free port and counts the requests.
+    /// Serves one JSON body on 127.0.0.1 at a free port.
     /// </summary>
     public sealed class JsonServer : IDisposable
     {
         private readonly HttpListener listener = new HttpListener();
         public string Url { get; }
-        public int Requests;
 
         public JsonServer(string json)
         {
@@ -38,7 +37,6 @@ namespace ABTestMangage.Tests
                 {
                     var context = listener.EndGetContext(result);
                     Accept(body);
-                    Requests++;
                     context.Response.OutputStream.Write(body, 0, body.Length);
                     context.Response.Close();
                 }
@@ -78,19 +76,19 @@ namespace ABTestMangage.Tests
     public class DownloaderTests : TempFolder
     {
         [Fact]
-        public void DownloadsIntoNewFolderThenReadsSavedFile()
+        public void DownloadsIntoNewFolderThenReadsSavedFileWhenUnanswered()
         {
             string path = Path.Combine(Folder, "new", "abtest.json");
+            string url;
             using (var server = new JsonServer("{\"ABGroups\":[{\"ABTestName\":\"t1\",\"IsOpen\":1}]}"))
             {
-                var first = Downloader.DownLoadConfigFromQny<ABTest.ABGroup>(server.Url + "abtest.json", path);
+                url = server.Url + "abtest.json";
+                var first = Downloader.DownLoadConfigFromQny<ABTest.ABGroup>(url, path);
                 Assert.Equal("t1", first.Item1.ABGroups[0].ABTestName);
                 Assert.True(File.Exists(path));
-
-                var second = Downloader.DownLoadConfigFromQny<ABTest.ABGroup>(server.Url + "abtest.json", path);
-                Assert.Equal("t1", second.Item1.ABGroups[0].ABTestName);
-                Assert.Equal(1, server.Requests);
             }
+            var second = Downloader.DownLoadConfigFromQny<ABTest.ABGroup>(url, path);
+            Assert.Equal("t1", second.Item1.ABGroups[0].ABTestName);
         }
 
         [Fact]
