@@ -43,27 +43,19 @@ namespace ABTestMangage
                 HttpWebRequest webRequest = (HttpWebRequest)HttpWebRequest.Create(price_url);
 
                 using (HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse())
-                using (var stream1 = webResponse.GetResponseStream())
-                using (var stream2 = new FileStream(savePath, FileMode.Create))
+                using (var responseStream = webResponse.GetResponseStream())
+                using (var fileStream = new FileStream(savePath, FileMode.Create))
                 {
-                    var contentLenght = webResponse.ContentLength;
+                    byte[] buffer = new byte[5120];
+                    var readSize = responseStream.Read(buffer, 0, buffer.Length);
 
-                    long totalDownloadedByte = 0;
-
-                    byte[] by = new byte[5120];
-                    var osize = stream1.Read(by, 0, (int)by.Length);
-
-                    while (osize > 0)
+                    while (readSize > 0)
                     {
-                        totalDownloadedByte = osize + totalDownloadedByte;
-
                         // 下载文件
 
-                        stream2.Write(by, 0, osize);
-                        osize = stream1.Read(by, 0, (int)by.Length);
+                        fileStream.Write(buffer, 0, readSize);
+                        readSize = responseStream.Read(buffer, 0, buffer.Length);
                     }
-                    stream2.Close();
-                    stream1.Close();
                 }
                 //请求下载结束
                 return dynamicPriceLoadOver();
@@ -82,12 +74,12 @@ namespace ABTestMangage
         /// </summary>
         public static ABPriceTestModel dynamicPriceLoadOver()
         {
-            string s = "";
+            string jsonText = "";
             if (File.Exists(dynamicLocationPath))
             {
-                s = File.ReadAllText(dynamicLocationPath);
+                jsonText = File.ReadAllText(dynamicLocationPath);
             }
-            return analyticalPriceData(s);
+            return analyticalPriceData(jsonText);
         }
         #endregion
 
@@ -97,9 +89,9 @@ namespace ABTestMangage
             Dictionary<object, object> dic = JsonConvert.DeserializeObject<Dictionary<object, object>>(textContent);
             if (dic != null)
             {
-                dic.TryGetValue("abPrice", out var obj1);
+                dic.TryGetValue("abPrice", out var abPrice);
 
-                var abObj = JsonConvert.DeserializeObject<ABPriceTestModel>(JsonConvert.SerializeObject(JObject.Parse(JsonConvert.SerializeObject(obj1))[ChannelName]));
+                var abObj = JsonConvert.DeserializeObject<ABPriceTestModel>(JsonConvert.SerializeObject(JObject.Parse(JsonConvert.SerializeObject(abPrice))[ChannelName]));
                 if (abObj?.uninstall!=null && abObj.uninstall.isOpen.Equals("1"))
                 {
                     return abObj;
