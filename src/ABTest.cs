@@ -70,8 +70,8 @@ namespace ABTestMangage
         {
             if (!IsInitialize) { throw new Exception("请先调用Initialize初始化"); }
             #region 当前用户是否有AB组，如果没有，则分配
-            string nowTestName = Registry.GetValue(RegPath, testName, null)?.ToString();
-            if (nowTestName == null)
+            string groupName = Registry.GetValue(RegPath, testName, null)?.ToString();
+            if (groupName == null)
             {
                 //当以前没有分配的时候，如果是新用户，则按配置随机一个分区
                 if (isNewUser)
@@ -82,7 +82,7 @@ namespace ABTestMangage
                         if (showTest?.Weights?.Count() > 0)
                         {
                             //计算总权重
-                            int all = showTest.Weights.Aggregate(0, (sum, next) => sum += (int)Math.Round((next.Weight * 100), 0));
+                            int all = showTest.Weights.Aggregate(0, (sum, next) => sum + (int)Math.Round((next.Weight * 100), 0));
                             //取随机数
                             int randNum = new Random(Guid.NewGuid().GetHashCode()).Next(0, all);
                             Console.WriteLine("随机数：" + randNum);
@@ -92,7 +92,7 @@ namespace ABTestMangage
                                 weightNum += (int)Math.Round((item.Weight * 100), 0);
                                 if (weightNum > randNum)
                                 {
-                                    nowTestName = item.ABGroupName;
+                                    groupName = item.ABGroupName;
                                     break;
                                 }
 
@@ -102,10 +102,10 @@ namespace ABTestMangage
 
                 }
             }
-            nowTestName = nowTestName ?? default(Enums).ToString();//默认为枚举的默认值
-            Registry.SetValue(RegPath, testName, nowTestName);
+            groupName = groupName ?? default(Enums).ToString();//默认为枚举的默认值
+            Registry.SetValue(RegPath, testName, groupName);
             #endregion
-            return Enum.TryParse(nowTestName, true, out Enums result) ? result : default;
+            return Enum.TryParse(groupName, true, out Enums result) ? result : default;
         }
 
 
@@ -120,8 +120,8 @@ namespace ABTestMangage
         {
             if (!IsInitialize) { throw new Exception("请先调用Initialize初始化"); }
             #region 当前用户是否有AB组，如果没有，则分配
-            string nowTestName = Registry.GetValue(RegPath, testName, null)?.ToString();
-            if (nowTestName == null&&!isNewUser)
+            string groupName = Registry.GetValue(RegPath, testName, null)?.ToString();
+            if (groupName == null&&!isNewUser)
             {
                 //当以前没有分配的时候，如果是老用户，则按配置随机一个分区
                 if (ABGroupInstance?.ABGroups?.Count() > 0)
@@ -130,7 +130,7 @@ namespace ABTestMangage
                     if (showTest?.Weights?.Count() > 0)
                     {
                         //计算总权重
-                        int all = showTest.Weights.Aggregate(0, (sum, next) => sum += (int)Math.Round((next.Weight * 100), 0));
+                        int all = showTest.Weights.Aggregate(0, (sum, next) => sum + (int)Math.Round((next.Weight * 100), 0));
                         //取随机数
                         int randNum = new Random(Guid.NewGuid().GetHashCode()).Next(0, all);
                         Console.WriteLine("随机数：" + randNum);
@@ -140,7 +140,7 @@ namespace ABTestMangage
                             weightNum += (int)Math.Round((item.Weight * 100), 0);
                             if (weightNum > randNum)
                             {
-                                nowTestName = item.ABGroupName;
+                                groupName = item.ABGroupName;
                                 break;
                             }
 
@@ -148,10 +148,10 @@ namespace ABTestMangage
                     }
                 }
             }
-            nowTestName = nowTestName ?? default(Enums).ToString();//默认为枚举的默认值
-            Registry.SetValue(RegPath, testName, nowTestName);
+            groupName = groupName ?? default(Enums).ToString();//默认为枚举的默认值
+            Registry.SetValue(RegPath, testName, groupName);
             #endregion
-            return Enum.TryParse(nowTestName, true, out Enums result) ? result : default;
+            return Enum.TryParse(groupName, true, out Enums result) ? result : default;
         }
 
         /// <summary>
